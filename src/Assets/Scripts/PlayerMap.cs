@@ -1,0 +1,7 @@
+using System;
+
+public class PlayerMap
+{
+    public int RewiredPlayerId { get; set; }
+    public Guid RandomId { get; set; }
+}
