@@ -383,6 +383,7 @@ public class UI : MonoBehaviour
             }
             else if (buttonName.Equals("ExitButton"))
             {
+                Application.Quit();
             }
         }
         // Single Player
