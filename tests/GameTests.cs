@@ -65,6 +65,9 @@ public class GameTests
         AddRemotePlayer(remote, matchId);
         Press(0, "Option4");
         Assert.False(StartEnabled);
+        NetworkController.instance.RequestStartMatch();
+        Engine.Run(0.1f);
+        Assert.Equal("Online", UI.instance.currentScreen);
         Send(remote, ServerMatchOperation.Ready, matchId, 2);
         Assert.True(StartEnabled);
         Click("StartButton");
