@@ -10,10 +10,8 @@ public static class Scene
     {
         Engine.Reset();
         ReInput.Reset();
-        UI.instance = null;
         PlayersAssignment.instance = null;
         MatchNetworkManager.instance = null;
-        NetworkController.instance = null;
 
         var players = new GameObject("Players");
         for (int id = 1; id <= 8; id++)

@@ -77,7 +77,7 @@ namespace Mirror
         internal static readonly Queue<(NetworkConnectionToClient connection, object message)> inbox = new Queue<(NetworkConnectionToClient, object)>();
         internal static readonly Dictionary<Type, Action<NetworkConnectionToClient, object>> handlers = new Dictionary<Type, Action<NetworkConnectionToClient, object>>();
 
-        public static void RegisterHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage =>
+        public static void RegisterHandler<T>(Action<NetworkConnectionToClient, T> handler) where T : struct, NetworkMessage =>
             handlers[typeof(T)] = (connection, message) => handler(connection, (T)message);
 
         public static void Spawn(GameObject obj, NetworkConnection ownerConnection = null)
@@ -102,16 +102,10 @@ namespace Mirror
         public static NetworkConnectionToClient ConnectRemote()
         {
             var connection = new NetworkConnectionToClient();
-            Connect(connection);
+            connections.Add(connection);
             NetworkManager.singleton.OnServerReady(connection);
             NetworkManager.singleton.OnServerAddPlayer(connection);
             return connection;
-        }
-
-        internal static void Connect(NetworkConnectionToClient connection)
-        {
-            connections.Add(connection);
-            NetworkManager.singleton.OnServerConnect(connection);
         }
 
         internal static void Disconnect(NetworkConnectionToClient connection)
@@ -144,7 +138,7 @@ namespace Mirror
         internal static readonly Queue<object> inbox = new Queue<object>();
         internal static readonly Dictionary<Type, Action<object>> handlers = new Dictionary<Type, Action<object>>();
 
-        public static void RegisterHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage =>
+        public static void RegisterHandler<T>(Action<T> handler) where T : struct, NetworkMessage =>
             handlers[typeof(T)] = message => handler((T)message);
 
         public static void Send<T>(T message) where T : struct, NetworkMessage => NetworkServer.localConnection?.SendAsClient(message);
@@ -203,7 +197,7 @@ namespace Mirror
                 if (NetworkServer.active)
                 {
                     NetworkServer.localConnection = new NetworkConnectionToClient();
-                    NetworkServer.Connect(NetworkServer.localConnection);
+                    NetworkServer.connections.Add(NetworkServer.localConnection);
                     OnClientConnect();
                 }
                 else
@@ -220,8 +214,6 @@ namespace Mirror
                     if (NetworkClient.handlers.TryGetValue(message.GetType(), out var handler)) handler(message);
             }
         }
-
-        public virtual void OnServerConnect(NetworkConnectionToClient conn) { }
 
         public virtual void OnServerReady(NetworkConnectionToClient conn) { }
 

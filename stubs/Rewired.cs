@@ -8,7 +8,7 @@ namespace Rewired
 {
     public static class ReInput
     {
-        public static bool isReady => players != null;
+        public static bool isReady => true;
         public static PlayerHelper players { get; private set; } = new PlayerHelper();
 
         // Fresh players, as the Input Manager starts them
@@ -34,10 +34,10 @@ namespace Rewired
         readonly Dictionary<string, int> pressedFrames = new Dictionary<string, int>();
 
         // Not Rewired's: the action's button is pressed in the next frame
-        public void Press(string actionName) => pressedFrames[actionName] = Time.frameCount + 1;
+        public void Press(string actionName) => pressedFrames[actionName] = Engine.frame + 1;
 
         public bool GetButtonDown(string actionName) =>
-            pressedFrames.TryGetValue(actionName, out int frame) && frame == Time.frameCount && controllers.maps.enabled.Contains(categories[actionName]);
+            pressedFrames.TryGetValue(actionName, out int frame) && frame == Engine.frame && controllers.maps.enabled.Contains(categories[actionName]);
 
         public class ControllerHelper
         {

@@ -79,7 +79,6 @@ namespace UnityEngine.UIElements
 
     public class Column
     {
-        public Func<VisualElement> makeCell = () => new Label();
         public Action<VisualElement, int> bindCell;
     }
 
@@ -100,7 +99,7 @@ namespace UnityEngine.UIElements
                 var row = new VisualElement();
                 foreach (Column column in columns)
                 {
-                    VisualElement cell = column.makeCell();
+                    var cell = new Label();
                     column.bindCell?.Invoke(cell, index);
                     row.Add(cell);
                 }

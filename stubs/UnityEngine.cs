@@ -18,11 +18,7 @@ namespace UnityEngine
     {
         public string name { get; set; }
 
-        public static void Destroy(Object obj)
-        {
-            if (obj is GameObject gameObject) gameObject.Remove();
-            else if (obj is Component component) component.gameObject.components.Remove(component);
-        }
+        public static void Destroy(Object obj) => ((GameObject)obj).Remove();
 
         // One scene only: nothing is unloaded
         public static void DontDestroyOnLoad(Object target) { }
@@ -83,7 +79,7 @@ namespace UnityEngine
                 behaviour.awake = true;
                 Engine.Call(behaviour, "Awake");
             }
-            if (behaviour.enabled && behaviour.gameObject.activeInHierarchy) Engine.Call(behaviour, "OnEnable");
+            if (behaviour.gameObject.activeInHierarchy) Engine.Call(behaviour, "OnEnable");
         }
 
         public void SetActive(bool value)
@@ -113,7 +109,6 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
-        public Transform transform => gameObject.transform;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
@@ -132,12 +127,7 @@ namespace UnityEngine
         public Transform Find(string n) => children.FirstOrDefault(child => child.gameObject.name == n);
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
-    }
-
-    public class Coroutine { }
+    public class Behaviour : Component { }
 
     public class WaitForSeconds
     {
@@ -149,14 +139,13 @@ namespace UnityEngine
     {
         internal bool awake, started;
 
-        public void Invoke(string methodName, float time) => Engine.invokes.Add((Time.time + time, this, methodName));
+        public void Invoke(string methodName, float time) => Engine.invokes.Add((Engine.time + time, this, methodName));
 
-        public Coroutine StartCoroutine(IEnumerator routine)
+        public void StartCoroutine(IEnumerator routine)
         {
             var running = new Engine.Routine { owner = this };
             running.stack.Push(routine);
             if (Engine.Advance(running)) Engine.routines.Add(running);
-            return new Coroutine();
         }
     }
 
@@ -165,6 +154,8 @@ namespace UnityEngine
     {
         public const float step = 1f / 60;
         public static bool quit { get; internal set; }
+        internal static float time;
+        internal static int frame;
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<(float at, MonoBehaviour behaviour, string method)> invokes = new List<(float, MonoBehaviour, string)>();
         internal static readonly List<Routine> routines = new List<Routine>();
@@ -183,7 +174,7 @@ namespace UnityEngine
             objects.Clear();
             invokes.Clear();
             routines.Clear();
-            Time.time = Time.frameCount = 0;
+            time = frame = 0;
             quit = false;
         }
 
@@ -193,12 +184,12 @@ namespace UnityEngine
         }
 
         internal static IEnumerable<MonoBehaviour> Behaviours() =>
-            objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<MonoBehaviour>()).Where(b => b.enabled).ToList();
+            objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<MonoBehaviour>()).ToList();
 
         static void Frame()
         {
-            Time.frameCount++;
-            Time.time = Time.frameCount * step;
+            frame++;
+            time = frame * step;
             foreach (MonoBehaviour behaviour in Behaviours())
             {
                 if (!behaviour.started)
@@ -208,14 +199,14 @@ namespace UnityEngine
                 }
                 if (behaviour.gameObject.activeInHierarchy) Call(behaviour, "Update");
             }
-            foreach (var due in invokes.Where(i => i.at <= Time.time + 1e-4f).ToList())
+            foreach (var due in invokes.Where(i => i.at <= time + 1e-4f).ToList())
             {
                 invokes.Remove(due);
                 if (!due.behaviour.gameObject.destroyed) Call(due.behaviour, due.method);
             }
             foreach (Routine routine in routines.ToList())
                 if (routine.owner.gameObject.destroyed) routines.Remove(routine);
-                else if (Time.frameCount > routine.yieldFrame && routine.wakeAt <= Time.time + 1e-4f && !Advance(routine)) routines.Remove(routine);
+                else if (frame > routine.yieldFrame && routine.wakeAt <= time + 1e-4f && !Advance(routine)) routines.Remove(routine);
         }
 
         // Runs a coroutine to its next yield; false once it has ended
@@ -225,7 +216,7 @@ namespace UnityEngine
             {
                 bool moved;
                 try { moved = routine.stack.Peek().MoveNext(); }
-                catch (Exception e) { Debug.LogException(e); return false; }
+                catch (Exception e) { Debug.Log(e); return false; }
                 if (!moved)
                 {
                     routine.stack.Pop();
@@ -237,8 +228,8 @@ namespace UnityEngine
                     routine.stack.Push(nested);
                     continue;
                 }
-                routine.yieldFrame = Time.frameCount;
-                routine.wakeAt = Time.time + (current is WaitForSeconds wait ? wait.seconds : 0);
+                routine.yieldFrame = frame;
+                routine.wakeAt = time + (current is WaitForSeconds wait ? wait.seconds : 0);
                 return true;
             }
             return false;
@@ -251,14 +242,8 @@ namespace UnityEngine
             for (Type type = behaviour.GetType(); info == null && type != null; type = type.BaseType)
                 info = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
             try { info?.Invoke(behaviour, null); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            catch (TargetInvocationException e) { Debug.Log(e.InnerException); }
         }
-    }
-
-    public static class Time
-    {
-        public static float time { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Application
@@ -275,7 +260,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.Error.WriteLine(message);
-        public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
     }
 
     public class TextAsset : Object

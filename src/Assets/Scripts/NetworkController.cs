@@ -108,9 +108,9 @@ public class NetworkController : MonoBehaviour
         NetworkClient.Send(new ServerPlayMessage { serverMatchOperation = ServerMatchOperation.ChoosenAnswer, playerId = subPlayerId, optionId = optionId });
     }
 
-    private void SendToServer(ServerMatchOperation operation, Guid? requestedMatchId = null, int subPlayerId = 0)
+    private void SendToServer(ServerMatchOperation operation, Guid requestedMatchId = default, int subPlayerId = 0)
     {
-        NetworkClient.Send(new ServerMatchMessage { serverMatchOperation = operation, matchId = requestedMatchId ?? matchId, playerId = subPlayerId });
+        NetworkClient.Send(new ServerMatchMessage { serverMatchOperation = operation, matchId = requestedMatchId, playerId = subPlayerId });
     }
 
     private void OnClientMatchMessage(ClientMatchMessage msg)
@@ -352,7 +352,7 @@ public class NetworkController : MonoBehaviour
         NetworkServer.Spawn(matchObject);
 
         Question question = QuestionsService.GetRandomQuestion();
-        connections.ForEach(conn => conn.Send(new ClientMatchMessage { clientMatchOperation = ClientMatchOperation.Started, matchId = matchId }));
+        connections.ForEach(conn => conn.Send(new ClientMatchMessage { clientMatchOperation = ClientMatchOperation.Started }));
         connections.ForEach(conn => conn.Send(new ClientPlayMessage { clientMatchOperation = ClientMatchOperation.NewQuestion, question = question }));
         SendMatchList();
     }
@@ -361,7 +361,7 @@ public class NetworkController : MonoBehaviour
     {
         List<NetworkConnectionToClient> connections = MatchConnections(matchId);
         List<PlayerInfo> roomPlayersInfos = connections.Select(conn => playerInfos[conn]).ToList();
-        connections.ForEach(conn => conn.Send(new ClientMatchMessage { clientMatchOperation = ClientMatchOperation.UpdateRoom, matchId = matchId, playerInfos = roomPlayersInfos }));
+        connections.ForEach(conn => conn.Send(new ClientMatchMessage { clientMatchOperation = ClientMatchOperation.UpdateRoom, playerInfos = roomPlayersInfos }));
     }
 
     private void ClearPlayerInfo(NetworkConnectionToClient conn)
