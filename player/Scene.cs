@@ -12,6 +12,7 @@ public static class Scene
         ReInput.Reset();
         PlayersAssignment.instance = null;
         MatchNetworkManager.instance = null;
+        UI.instance = null;
 
         var players = new GameObject("Players");
         for (int id = 1; id <= 8; id++)

@@ -79,6 +79,10 @@ public class GameTests
     [Fact]
     public void MainMenuRunsFromTheConsoleAndExitEndsIt()
     {
+        UI ui = UI.instance;
+        UnityEngine.Object.Instantiate(ui.gameObject);
+        Assert.Same(ui, UI.instance);
+
         var output = new StringWriter();
         Program.Run(new StringReader("click OfflineButton\nclick ExitButton\nclick MultiplayerButton\nclick BackButton\nclick ExitButton\nclick OfflineButton\n"), output);
         string[] screens = output.ToString().Split("--\n");
@@ -119,8 +123,15 @@ public class GameTests
         Press(5, "JoinGame");
         Assert.Equal("Player 2 conectado", Text("Player2Label").text);
         Press(5, "Option4");
+        Press(6, "JoinGame");
+        Press(6, "Option4");
+        Press(0, "Option3");
+        Press(0, "Option3");
+        Assert.True(StartEnabled);
         Click("StartButton");
         Assert.Equal("OfflineMatch", UI.instance.currentScreen);
+        Assert.Contains("RankingTop3", Screen);
+        Assert.DoesNotContain("RankingTop1", Screen);
     }
 
     [Fact]
@@ -224,12 +235,19 @@ public class GameTests
         Assert.Equal("OnlineMatch", UI.instance.currentScreen);
         Question question = UI.instance.currentQuestion;
         Assert.Equal(question.QuestionId, remote.received.OfType<ClientPlayMessage>().Single().question.QuestionId);
+        NetworkConnectionToClient other = NetworkServer.ConnectRemote();
+        Send(other, ServerMatchOperation.Create);
+        AddRemotePlayer(other, Received(other, ClientMatchOperation.Created).Single().matchId);
+        Send(other, ServerMatchOperation.Ready, default, 1);
+        Send(other, ServerMatchOperation.Start);
+        Assert.Single(Received(other, ClientMatchOperation.Started));
 
         remote.SendAsClient(new ServerPlayMessage { serverMatchOperation = ServerMatchOperation.ChoosenAnswer, playerId = 2, optionId = question.CorrectOption });
         Engine.Run(0.1f);
         Assert.EndsWith("(Player 2)", Text("Answer" + question.CorrectOption).text);
         Assert.Equal("Player 2: 500 pontos", Text("RankingTop2").text);
         Assert.Equal(ClientMatchOperation.ChoosenAnswer, remote.received.OfType<ClientPlayMessage>().Last().clientMatchOperation);
+        Assert.DoesNotContain(other.received.OfType<ClientPlayMessage>(), msg => msg.clientMatchOperation == ClientMatchOperation.ChoosenAnswer);
 
         Engine.Run(3f);
         Assert.True(UI.instance.acceptingAnswers);

@@ -35,7 +35,7 @@ public class MatchController : NetworkBehaviour
 
         if (msg.serverMatchOperation == ServerMatchOperation.ChoosenAnswer)
         {
-            OnServerChoosenAnswer(conn, msg.playerId, msg.optionId);
+            NetworkController.instance.GetMatchController(conn)?.OnServerChoosenAnswer(conn, msg.playerId, msg.optionId);
         }
     }
 

@@ -260,6 +260,11 @@ public class NetworkController : MonoBehaviour
         SendMatchList();
     }
 
+    public MatchController GetMatchController(NetworkConnectionToClient conn)
+    {
+        return matchControllers.GetValueOrDefault(playerInfos[conn].matchId);
+    }
+
     public void SendNewQuestionDelay(NetworkConnectionToClient conn, Question question, float delay)
     {
         StartCoroutine(SendNewQuestion(conn, question, delay));

@@ -43,7 +43,6 @@ public class UI : MonoBehaviour
 
     private void Awake()
     {
-        instance = this;
         if (instance != null && instance != this)
         {
             Destroy(gameObject);
@@ -140,7 +139,7 @@ public class UI : MonoBehaviour
     {
         if (offlinePlayersCount > 0)
         {
-            foreach (var playerId in Enumerable.Range(1, offlinePlayersCount).ToList())
+            foreach (var playerId in offlinePlayersDictionary.Where(entry => entry.Value).Select(entry => entry.Key).ToList())
             {
                 if (!GetPlayerController(playerId).playerReady)
                 {
@@ -509,37 +508,37 @@ public class UI : MonoBehaviour
             playerTop7.style.display = DisplayStyle.None;
             playerTop8.style.display = DisplayStyle.None;
 
-            var gamePlayers = screen.Equals("OfflineMatch") ? offlinePlayersCount : NetworkController.instance.clientPlayersInfos.SelectMany(player => player.subPlayersInfo).Count();
+            var gamePlayers = screen.Equals("OfflineMatch") ? offlinePlayersDictionary.Where(entry => entry.Value).Select(entry => entry.Key).ToList() : NetworkController.instance.clientPlayersInfos.SelectMany(player => player.subPlayersInfo).Select(subPlayer => subPlayer.playerId).ToList();
 
-            if (gamePlayers >= 1)
+            if (gamePlayers.Contains(1))
             {
                 playerTop1.style.display = DisplayStyle.Flex;
             }
-            if (gamePlayers >= 2)
+            if (gamePlayers.Contains(2))
             {
                 playerTop2.style.display = DisplayStyle.Flex;
             }
-            if (gamePlayers >= 3)
+            if (gamePlayers.Contains(3))
             {
                 playerTop3.style.display = DisplayStyle.Flex;
             }
-            if (gamePlayers >= 4)
+            if (gamePlayers.Contains(4))
             {
                 playerTop4.style.display = DisplayStyle.Flex;
             }
-            if (gamePlayers >= 5)
+            if (gamePlayers.Contains(5))
             {
                 playerTop5.style.display = DisplayStyle.Flex;
             }
-            if (gamePlayers >= 6)
+            if (gamePlayers.Contains(6))
             {
                 playerTop6.style.display = DisplayStyle.Flex;
             }
-            if (gamePlayers >= 7)
+            if (gamePlayers.Contains(7))
             {
                 playerTop7.style.display = DisplayStyle.Flex;
             }
-            if (gamePlayers >= 8)
+            if (gamePlayers.Contains(8))
             {
                 playerTop8.style.display = DisplayStyle.Flex;
             }
