@@ -3,7 +3,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Mirror;
-using System.Diagnostics;
 
 public class UI : MonoBehaviour
 {
@@ -156,7 +155,7 @@ public class UI : MonoBehaviour
 
     private void AssignNetworkPlayer(int playerId, System.Guid randomId, int subPlayerId, string playerName)
     {
-        UnityEngine.Debug.Log($"subPlayerId: {subPlayerId}");
+        Debug.Log($"subPlayerId: {subPlayerId}");
 
         PlayerController playerController = GetPlayerController(subPlayerId);
         playerController.networkPlayerId = playerId;
@@ -446,7 +445,7 @@ public class UI : MonoBehaviour
 
     public void ChangeScreen(string screen, bool isHost = false)
     {
-        UnityEngine.Debug.Log($"ChangeScreen: {screen}");
+        Debug.Log($"ChangeScreen: {screen}");
 
         mainContainer.style.display = DisplayStyle.None;
         lobbyContainer.style.display = DisplayStyle.None;
