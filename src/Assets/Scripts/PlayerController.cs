@@ -66,9 +66,9 @@ public class PlayerController : MonoBehaviour
                 }
                 else
                 {
-                    int playerIdTest = playerId;
+                    int removedPlayerId = playerId;
                     this.Reset();
-                    UI.instance.OnRemovePlayer(playerIdTest);
+                    UI.instance.OnRemovePlayer(removedPlayerId);
                 }
             }
             else if (option4)

@@ -118,8 +118,7 @@ public class UI : MonoBehaviour
         slot.Q<Label>($"Player{playerId}Label").text = playerName + " conectado";
         slot.Q<Label>($"Player{playerId}Ready").text = isReady ? "Pronto" : string.Empty;
         GetPlayerController(playerId).playerReady = isReady;
-        bool allPreparados = IsAllPlayersReady();
-        lobbyContainer.Q<Button>("StartButton").SetEnabled(allPreparados);
+        lobbyContainer.Q<Button>("StartButton").SetEnabled(IsAllPlayersReady());
     }
 
     public void OnRemovePlayer(int playerId)
@@ -130,8 +129,7 @@ public class UI : MonoBehaviour
         VisualElement slot = lobbyContainer.Q<VisualElement>($"Player{playerId}");
         slot.Q<Label>($"Player{playerId}Label").text = "Pressione [START] em algum controle para continuar";
         slot.Q<Label>($"Player{playerId}Ready").text = string.Empty;
-        bool allPreparados = IsAllPlayersReady();
-        lobbyContainer.Q<Button>("StartButton").SetEnabled(allPreparados);
+        lobbyContainer.Q<Button>("StartButton").SetEnabled(IsAllPlayersReady());
     }
 
     bool IsAllPlayersReady()
