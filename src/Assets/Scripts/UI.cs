@@ -561,7 +561,7 @@ public class UI : MonoBehaviour
         foreach (int index in Enumerable.Range(1, 8).Except(NetworkController.instance.clientPlayersInfos.SelectMany(player => player.subPlayersInfo).Select(subPlayer => subPlayer.playerId)))
         {
             VisualElement slot = lobbyContainer.Q<VisualElement>($"Player{index}");
-            slot.Q<Label>($"Player{index}Label").text = $"Pressione [START] em algum controle para continuar";
+            slot.Q<Label>($"Player{index}Label").text = "Pressione [START] em algum controle para continuar";
             slot.Q<Label>($"Player{index}Ready").text = string.Empty;
             PlayerController playerController = GetPlayerController(index);
             playerController.Reset();
@@ -618,21 +618,21 @@ public class UI : MonoBehaviour
     private Label GetLabelRanking(int id)
     {
         if (id.Equals(1))
-            return matchContainer.Q<Label>($"RankingTop1");
+            return matchContainer.Q<Label>("RankingTop1");
         if (id.Equals(2))
-            return matchContainer.Q<Label>($"RankingTop2");
+            return matchContainer.Q<Label>("RankingTop2");
         if (id.Equals(3))
-            return matchContainer.Q<Label>($"RankingTop3");
+            return matchContainer.Q<Label>("RankingTop3");
         if (id.Equals(4))
-            return matchContainer.Q<Label>($"RankingTop4");
+            return matchContainer.Q<Label>("RankingTop4");
         if (id.Equals(5))
-            return matchContainer.Q<Label>($"RankingTop5");
+            return matchContainer.Q<Label>("RankingTop5");
         if (id.Equals(6))
-            return matchContainer.Q<Label>($"RankingTop6");
+            return matchContainer.Q<Label>("RankingTop6");
         if (id.Equals(7))
-            return matchContainer.Q<Label>($"RankingTop7");
+            return matchContainer.Q<Label>("RankingTop7");
         if (id.Equals(8))
-            return matchContainer.Q<Label>($"RankingTop8");
+            return matchContainer.Q<Label>("RankingTop8");
         return null;
     }
 
