@@ -219,37 +219,25 @@ public class UI : MonoBehaviour
             {
                 Label answerOption1 = matchContainer.Q<Label>("Answer1");
                 answerOption1.text = "Y: " + currentQuestion.Options[0].OptionText + $" ({playerController.playerName})";
-                if (!correctAnswer)
-                {
-                    answerOption1.style.color = new StyleColor(Color.red);
-                }
+                answerOption1.style.color = new StyleColor(Color.red);
             }
             else if (optionId.Equals(2))
             {
                 Label answerOption2 = matchContainer.Q<Label>("Answer2");
                 answerOption2.text = "X: " + currentQuestion.Options[1].OptionText + $" ({playerController.playerName})";
-                if (!correctAnswer)
-                {
-                    answerOption2.style.color = new StyleColor(Color.red);
-                }
+                answerOption2.style.color = new StyleColor(Color.red);
             }
             else if (optionId.Equals(3))
             {
                 Label answerOption3 = matchContainer.Q<Label>("Answer3");
                 answerOption3.text = "B: " + currentQuestion.Options[2].OptionText + $" ({playerController.playerName})";
-                if (!correctAnswer)
-                {
-                    answerOption3.style.color = new StyleColor(Color.red);
-                }
+                answerOption3.style.color = new StyleColor(Color.red);
             }
             else if (optionId.Equals(4))
             {
                 Label answerOption4 = matchContainer.Q<Label>("Answer4");
                 answerOption4.text = "A: " + currentQuestion.Options[3].OptionText + $" ({playerController.playerName})";
-                if (!correctAnswer)
-                {
-                    answerOption4.style.color = new StyleColor(Color.red);
-                }
+                answerOption4.style.color = new StyleColor(Color.red);
             }
 
             // Desconta os pontos do player
